@@ -242,6 +242,12 @@ private void LoadData() {
 
     private void SpawnDealer()
     {
+        // A dealer from an earlier call leaves with his blip before the new one appears.
+        if (_dealerPed != null && _dealerPed.Exists())
+        {
+            _dealerPed.Delete();
+            _dealerBlip.Delete();
+        }
          flagDelPed = true;
         _dealerPed = World.CreatePed((PedHash)1746653202, _dealerPos);
         _dealerPed.Heading = _dealerHeading;

@@ -123,6 +123,10 @@ public class StreetDealerModTests : IDisposable
         Assert.Contains($"blip on {dealer} color Green", Output);
         Assert.Contains($"blip on {dealer} name Meth Dealer", Output);
         Assert.Contains("phone closed", Output);
+        Ped second = CallDealer();
+        Assert.False(dealer.Exists());
+        Assert.Contains($"blip on {dealer} deleted", Output);
+        Assert.True(second.Exists());
     }
 
     [Fact]
