@@ -41,7 +41,7 @@ public class StreetDealerMod : GTA.Script
     private int _sellPricePerGram;
     private int _methInventory;
     private float _dealerHeading;
-    private bool flagDelPed;
+    private bool _keepDealer;
     private Keys _toggleKey;
 
     public StreetDealerMod()
@@ -75,14 +75,14 @@ public class StreetDealerMod : GTA.Script
                 if (Game.IsControlJustPressed(GTA.Control.Context))
                 {
                     HandleDealerTrade();
-                    flagDelPed=false;
+                    _keepDealer=false;
                 }
             }
             else if(distToDealer > 50){
-                // flagDelPed is set by SpawnDealer and cleared only after a trade, so a dealer who
+                // _keepDealer is set by SpawnDealer and cleared only after a trade, so a dealer who
                 // was called but never visited is not removed at 50 m; once business is done,
                 // walking away deletes him and his blip.
-                if(!flagDelPed){
+                if(!_keepDealer){
                     _dealerPed.Delete();
                     _dealerBlip.Delete();
                }
@@ -248,7 +248,7 @@ private void LoadData() {
             _dealerPed.Delete();
             _dealerBlip.Delete();
         }
-         flagDelPed = true;
+         _keepDealer = true;
         _dealerPed = World.CreatePed((PedHash)1746653202, _dealerPos);
         _dealerPed.Heading = _dealerHeading;
         _dealerBlip = _dealerPed.AddBlip();
